@@ -86,7 +86,7 @@ namespace Alnotor
             {
                 string strCurrentDir = AppDomain.CurrentDomain.BaseDirectory;
                 string strSecondDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                strSecondDir = Path.Combine(strSecondDir, @"Alnotor\Logs");
+                strSecondDir = Path.Combine(strSecondDir, "Alnotor", "Logs");
 
                 Log.filePath = GetLogFileName(strCurrentDir, filePath);
                 Log.secondfilePath = GetLogFileName(strSecondDir, filePath);

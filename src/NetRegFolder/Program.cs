@@ -33,7 +33,7 @@ namespace reregister
             {
                 var registrationServices = new System.Runtime.InteropServices.RegistrationServices();
 
-                var asmname = Path.Combine(args[0], "Control Panel\\Alnotor.MobileSMARTS.ComConnector.dll");
+                var asmname = Path.Combine(args[0], "Control Panel", "Alnotor.MobileSMARTS.ComConnector.dll");
                 Assembly asm = Assembly.LoadFrom(asmname);
 
                 Log.Write("\tUnregister " + asm.FullName);
@@ -48,7 +48,7 @@ namespace reregister
 
 
                 {
-                    asmname = Path.Combine(args[0], "Control Panel\\\\Alnotor.Warehouse.TerminalConnector.dll");
+                    asmname = Path.Combine(args[0], "Control Panel", "Alnotor.Warehouse.TerminalConnector.dll");
                     asm = Assembly.LoadFrom(asmname);
 
                     Log.Write("\tUnregister " + asm.FullName);
