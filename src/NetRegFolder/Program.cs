@@ -31,7 +31,7 @@ namespace reregister
             }
             try
             {
-                var registrationServices = new System.Runtime.InteropServices.RegistrationServices();
+                var registrationServices = new RegistrationServices();
 
                 var asmname = Path.Combine(args[0], "Control Panel", "Alnotor.MobileSMARTS.ComConnector.dll");
                 Assembly asm = Assembly.LoadFrom(asmname);
